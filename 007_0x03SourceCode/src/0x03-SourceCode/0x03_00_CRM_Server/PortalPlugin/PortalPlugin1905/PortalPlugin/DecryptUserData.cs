@@ -1,0 +1,8 @@
+namespace PortalPlugin
+{
+    public class DecryptUserData
+    {
+        public string EncryptedPassword { get; set; }
+        public string Framework { get; set; }
+    }
+}
