@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using Microsoft.Xrm.Sdk.Workflow.WebServiceClient;
 
 namespace ChangeRoleOfChildValidationPlugin
 {
