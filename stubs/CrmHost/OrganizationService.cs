@@ -97,9 +97,10 @@ namespace CrmHost
                 email["regardingobjectid"] = regarding.ToEntityReference();
                 email["subject"] = Fill(template.GetAttributeValue<string>("subject"), regarding);
                 email["description"] = Fill(template.GetAttributeValue<string>("body"), regarding);
+                var id = Create(email);
+                Send(Find("email", id));
                 var response = new SendEmailFromTemplateResponse();
-                response.Results["Id"] = Create(email);
-                Send(Find("email", (Guid)response.Results["Id"]));
+                response.Results["Id"] = id;
                 return response;
             }
             if (request is BulkDeleteRequest bulkDelete)
