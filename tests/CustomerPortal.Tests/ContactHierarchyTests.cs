@@ -60,31 +60,39 @@ namespace CustomerPortal.Tests
         }
 
         [Fact]
-        public void ChangingARoleGivesTheOtherContactsTheSameRoleAndClearingItClearsTheirs()
+        public void ChangingARoleGivesTheChildrenTheSameRoleAndClearingItClearsTheirs()
         {
             AddSettings(true);
             var role = Add("new_role", "new_name", "Sales");
+            var otherRole = Ref("new_role", Add("new_role", "new_name", "Support"));
             var changed = AddContact(null, null);
-            var other = AddContact(null, null);
+            var child = AddContact(null, changed);
+            var other = AddContact(null, null, "new_rolecodelookup", otherRole);
 
             Run(ChangeRoleOfChild, "Update", 40, Record("contact", changed, "new_rolecodelookup", Ref("new_role", role)));
-            Assert.Equal(role, Get("contact", other).GetAttributeValue<EntityReference>("new_rolecodelookup").Id);
+            Assert.Equal(role, Get("contact", child).GetAttributeValue<EntityReference>("new_rolecodelookup").Id);
+            Assert.Equal(otherRole, Get("contact", other)["new_rolecodelookup"]);
 
             Run(ChangeRoleOfChild, "Update", 40, Record("contact", changed, "new_rolecodelookup", null));
-            Assert.False(Get("contact", other).Contains("new_rolecodelookup"));
+            Assert.False(Get("contact", child).Contains("new_rolecodelookup"));
+            Assert.Equal(otherRole, Get("contact", other)["new_rolecodelookup"]);
+
+            Service.Log = new System.IO.StringWriter();
+            Run(ChangeRoleOfChild, "Update", 40, Record("contact", changed, "new_rolecodelookup", null));
+            Assert.DoesNotContain("update contact " + child, Service.Log.ToString());
         }
 
         [Fact]
-        public void ChangingARoleWithTheSettingOffLeavesTheOtherContacts()
+        public void ChangingARoleWithTheSettingOffLeavesTheChildren()
         {
             AddSettings(false);
             var role = Add("new_role", "new_name", "Sales");
             var changed = AddContact(null, null);
-            var other = AddContact(null, null);
+            var child = AddContact(null, changed);
 
             Run(ChangeRoleOfChild, "Update", 40, Record("contact", changed, "new_rolecodelookup", Ref("new_role", role)));
 
-            Assert.False(Get("contact", other).Contains("new_rolecodelookup"));
+            Assert.False(Get("contact", child).Contains("new_rolecodelookup"));
         }
 
         [Fact]

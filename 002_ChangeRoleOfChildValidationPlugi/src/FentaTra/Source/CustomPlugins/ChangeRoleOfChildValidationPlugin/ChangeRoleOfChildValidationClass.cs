@@ -55,10 +55,10 @@ namespace ChangeRoleOfChildValidationPlugin
                             query = new QueryExpression();
                             query.Distinct = false;
                             query.EntityName = "contact";
-                            query.ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "contactid", "fullname", "parentcustomerid", "cp_parentcontact" });
+                            query.ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "contactid", "fullname", "parentcustomerid", "cp_parentcontact", "new_rolecodelookup" });
                             Criteria = query.Criteria.Filters;
                             filter = new FilterExpression() { FilterOperator = LogicalOperator.And };
-                            filter.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotEqual, contactId));
+                            filter.Conditions.Add(new ConditionExpression("cp_parentcontact", ConditionOperator.Equal, contactId));
                             Criteria.Add(filter);
 
                             DataCollection<Entity> contactsOfParent = service2.RetrieveMultiple(query).Entities;
@@ -73,7 +73,7 @@ namespace ChangeRoleOfChildValidationPlugin
                                     }
                                     else
                                     {
-                                        bool cp_changeroleofchild1 = k.GetAttributeValue<bool>("new_rolecodelookup");
+                                        bool cp_changeroleofchild1 = k.GetAttributeValue<EntityReference>("new_rolecodelookup") == null;
                                         if (cp_changeroleofchild1 == false)
                                         {
                                             k.Attributes["new_rolecodelookup"] = null;
