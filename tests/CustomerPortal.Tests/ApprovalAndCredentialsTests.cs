@@ -64,6 +64,7 @@ namespace CustomerPortal.Tests
             Assert.False((bool)stored["new_ispasswordchanged"]);
             Assert.Equal("<a target='_blank' href='" + Portal + "?scp_setpwd_token=" + token + "'>here</a>", stored["new_portalurl"]);
             Assert.Equal("Visit " + stored["new_portalurl"], MailTo(contact)["description"]);
+            Assert.Equal(UserId, MailTo(contact).GetAttributeValue<Entity[]>("from").Single().GetAttributeValue<EntityReference>("partyid").Id);
         }
 
         [Fact]

@@ -167,6 +167,7 @@ namespace PortalPlugin
                         email.LogicalName = "email";
                         email["subject"] = "Portal Credentials";
                         email["to"] = toEntity;
+                        email["from"] = fromEntity;
                         email["actualdurationminutes"] = 1;
                         if (templateId == Guid.Empty)
                         {

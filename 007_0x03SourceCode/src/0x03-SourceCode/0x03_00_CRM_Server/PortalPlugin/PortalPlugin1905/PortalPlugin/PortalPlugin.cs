@@ -209,6 +209,7 @@ namespace PortalPlugin
                         sendEmail.LogicalName = "email";
                         sendEmail["subject"] = "Portal Credentials";
                         sendEmail["to"] = toemailparty;
+                        sendEmail["from"] = fromemailparty;
                         sendEmail["actualdurationminutes"] = 1;
                         if (parentTempId == Guid.Empty)
                         {
