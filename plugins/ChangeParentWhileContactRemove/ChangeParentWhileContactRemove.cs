@@ -45,11 +45,11 @@ namespace ChangeParentWhileContactRemove
                         }
                     };
 
-                    DataCollection<Entity> Result = service.RetrieveMultiple(query).Entities;
+                    DataCollection<Entity> portalSettings = service.RetrieveMultiple(query).Entities;
                     
-                    if(Result != null && Result.Count > 0 && Result[0].Attributes.ContainsKey("cp_updatechildonparentchange"))
+                    if(portalSettings != null && portalSettings.Count > 0 && portalSettings[0].Attributes.ContainsKey("cp_updatechildonparentchange"))
                     {
-                        updateFlag = Convert.ToBoolean(Result[0].Attributes["cp_updatechildonparentchange"]);
+                        updateFlag = Convert.ToBoolean(portalSettings[0].Attributes["cp_updatechildonparentchange"]);
                     }
 
                     query = new QueryExpression
@@ -73,13 +73,13 @@ namespace ChangeParentWhileContactRemove
                         }
                     };
 
-                    DataCollection<Entity> Result1 = service.RetrieveMultiple(query).Entities;
+                    DataCollection<Entity> deletedContacts = service.RetrieveMultiple(query).Entities;
 
-                    if (Result1 != null && Result1.Count > 0)
+                    if (deletedContacts != null && deletedContacts.Count > 0)
                     {
-                        if (Result1[0].Attributes.ContainsKey("cp_parentcontact"))
+                        if (deletedContacts[0].Attributes.ContainsKey("cp_parentcontact"))
                         {
-                            parentContactId = Convert.ToString(((EntityReference)Result1[0].Attributes["cp_parentcontact"]).Id);
+                            parentContactId = Convert.ToString(((EntityReference)deletedContacts[0].Attributes["cp_parentcontact"]).Id);
                         }
                     }
 
@@ -107,11 +107,11 @@ namespace ChangeParentWhileContactRemove
                         }
                         };
 
-                        DataCollection<Entity> Result2 = service.RetrieveMultiple(query).Entities;
+                        DataCollection<Entity> childContacts = service.RetrieveMultiple(query).Entities;
 
-                        if (Result2 != null && Result2.Count > 0)
+                        if (childContacts != null && childContacts.Count > 0)
                         {
-                            foreach (Entity e in Result2)
+                            foreach (Entity e in childContacts)
                             {
                                 List<string> contactAccounts = new List<string>();
                                 List<string> parentContactAccounts = new List<string>();
@@ -142,23 +142,23 @@ namespace ChangeParentWhileContactRemove
                                 }
                                 };
 
-                                DataCollection<Entity> Result3 = service.RetrieveMultiple(query).Entities;
+                                DataCollection<Entity> primaryAccounts = service.RetrieveMultiple(query).Entities;
 
-                                if (Result3 != null && Result3.Count > 0)
+                                if (primaryAccounts != null && primaryAccounts.Count > 0)
                                 {
-                                    foreach (Entity e3 in Result3)
+                                    foreach (Entity account in primaryAccounts)
                                     {
-                                        if (e3.Attributes.Contains("primarycontactid"))
+                                        if (account.Attributes.Contains("primarycontactid"))
                                         {
-                                            EntityReference entRef = (EntityReference)e3.Attributes["primarycontactid"];
+                                            EntityReference entRef = (EntityReference)account.Attributes["primarycontactid"];
                                             string primaryContact = entRef.Id.ToString();
                                             if (primaryContact.Equals(contact))
                                             {
-                                                contactAccounts.Add(e3["accountid"].ToString());
+                                                contactAccounts.Add(account["accountid"].ToString());
                                             }
                                             else if (primaryContact.Equals(parentContactId))
                                             {
-                                                parentContactAccounts.Add(e3["accountid"].ToString());
+                                                parentContactAccounts.Add(account["accountid"].ToString());
                                             }
                                         }
                                     }
@@ -198,11 +198,11 @@ namespace ChangeParentWhileContactRemove
                                         }
                                     };
 
-                                    DataCollection<Entity> Result4 = service.RetrieveMultiple(query).Entities;
+                                    DataCollection<Entity> parentContacts = service.RetrieveMultiple(query).Entities;
 
-                                    if (Result4 != null && Result4.Count > 0 && Result4[0].Attributes.Contains("parentcustomerid"))
+                                    if (parentContacts != null && parentContacts.Count > 0 && parentContacts[0].Attributes.Contains("parentcustomerid"))
                                     {
-                                        parentContactAccounts.Add(Convert.ToString(((EntityReference)Result4[0].Attributes["parentcustomerid"]).Id));
+                                        parentContactAccounts.Add(Convert.ToString(((EntityReference)parentContacts[0].Attributes["parentcustomerid"]).Id));
                                     }
 
                                     if (contactAccounts.Intersect(parentContactAccounts).ToList() != null && contactAccounts.Intersect(parentContactAccounts).ToList().Count != 0)

@@ -18,12 +18,12 @@ namespace ChangeRoleOfChildValidationPlugin
             IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
             if (context.InputParameters.Contains("Target"))
             {
-                IOrganizationServiceFactory serviceFactory2 = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-                IOrganizationService service2 = serviceFactory2.CreateOrganizationService(context.UserId);
+                IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+                IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
                 try
                 {
                     Entity entity = (Entity)context.InputParameters["Target"];
-                    string contactId = entity.Id.ToString(); ;
+                    string contactId = entity.Id.ToString();
                     string parentContactId = "";
                     bool cp_changeroleofchild = false;
                     string role = "";
@@ -43,7 +43,7 @@ namespace ChangeRoleOfChildValidationPlugin
                         FilterExpression filter = new FilterExpression() { FilterOperator = LogicalOperator.And };
                         filter.Conditions.Add(new ConditionExpression("new_portalurlid", ConditionOperator.NotNull));
                         Criteria.Add(filter);
-                        DataCollection<Entity> entities = service2.RetrieveMultiple(query).Entities;
+                        DataCollection<Entity> entities = service.RetrieveMultiple(query).Entities;
                         if (entities != null && entities.Count > 0)
                         {
                             if (entities[0].Attributes.ContainsKey("cp_changeroleofchild"))
@@ -61,7 +61,7 @@ namespace ChangeRoleOfChildValidationPlugin
                             filter.Conditions.Add(new ConditionExpression("cp_parentcontact", ConditionOperator.Equal, contactId));
                             Criteria.Add(filter);
 
-                            DataCollection<Entity> contactsOfParent = service2.RetrieveMultiple(query).Entities;
+                            DataCollection<Entity> contactsOfParent = service.RetrieveMultiple(query).Entities;
                             if (contactsOfParent != null && contactsOfParent.Count > 0)
                             {
                                 foreach (Entity k in contactsOfParent)
@@ -69,15 +69,15 @@ namespace ChangeRoleOfChildValidationPlugin
                                     if (role != null && role.Trim() != "")
                                     {
                                         k.Attributes["new_rolecodelookup"] = new EntityReference("new_role", new Guid(role));
-                                        service2.Update(k);
+                                        service.Update(k);
                                     }
                                     else
                                     {
-                                        bool cp_changeroleofchild1 = k.GetAttributeValue<EntityReference>("new_rolecodelookup") == null;
-                                        if (cp_changeroleofchild1 == false)
+                                        bool childHasNoRole = k.GetAttributeValue<EntityReference>("new_rolecodelookup") == null;
+                                        if (childHasNoRole == false)
                                         {
                                             k.Attributes["new_rolecodelookup"] = null;
-                                            service2.Update(k);
+                                            service.Update(k);
                                         }
                                     }
                                 }
