@@ -20,16 +20,16 @@ namespace GetCustomerAccessData
 
                 try
                 {
-                    Entity myConatct = (Entity)context.InputParameters["Target"];
-                    string userGUID = myConatct.Attributes["contactid"].ToString();
-                    if (myConatct.Attributes.Contains("new_haveportalaccount"))
+                    Entity myContact = (Entity)context.InputParameters["Target"];
+                    string userGUID = myContact.Attributes["contactid"].ToString();
+                    if (myContact.Attributes.Contains("new_haveportalaccount"))
                     {
-                        bool chkhaveprotalaccount = Convert.ToBoolean(myConatct.Attributes["new_haveportalaccount"]);
-                        if (chkhaveprotalaccount)
+                        bool chkhaveportalaccount = Convert.ToBoolean(myContact.Attributes["new_haveportalaccount"]);
+                        if (chkhaveportalaccount)
                         {
-                            bool haveportalaccou = false;
+                            bool haveportalaccount = false;
                             bool approvedData = false;
-                            bool verifiedDAta = false;
+                            bool verifiedData = false;
                             bool usernameCheck = false;
                             QueryExpression query = new QueryExpression
                             {
@@ -58,11 +58,11 @@ namespace GetCustomerAccessData
                             {
                                 if (result[0].Attributes.Contains("new_haveportalaccount"))
                                 {
-                                    haveportalaccou = Convert.ToBoolean(result[0].Attributes["new_haveportalaccount"]);
+                                    haveportalaccount = Convert.ToBoolean(result[0].Attributes["new_haveportalaccount"]);
                                 }
                                 if (result[0].Attributes.Contains("new_isverified"))
                                 {
-                                    verifiedDAta = Convert.ToBoolean(result[0].Attributes["new_isverified"]);
+                                    verifiedData = Convert.ToBoolean(result[0].Attributes["new_isverified"]);
                                 }
                                 if (result[0].Attributes.Contains("new_approval"))
                                 {
@@ -76,10 +76,10 @@ namespace GetCustomerAccessData
                                     if ((result[0].Attributes["new_username"] != null) && (result[0].Attributes["new_username"].ToString() != ""))
                                         usernameCheck = true;
                                 }
-                                if (haveportalaccou == false && verifiedDAta == true && approvedData == true && usernameCheck == true)
+                                if (haveportalaccount == false && verifiedData == true && approvedData == true && usernameCheck == true)
                                 {
                                     Entity contactaccess = new Entity("cp_contactaccess");
-                                    contactaccess.Attributes["cp_name"] = haveportalaccou.ToString();
+                                    contactaccess.Attributes["cp_name"] = haveportalaccount.ToString();
                                     contactaccess.Attributes["cp_contactid"] = userGUID.ToString();
                                     service.Create(contactaccess);
                                 }
