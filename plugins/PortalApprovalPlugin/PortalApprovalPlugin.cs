@@ -30,19 +30,19 @@ namespace PortalApprovalPlugin
                         {
 
                        
-                            String AcitveContacts = Convert.ToString(entity.Attributes["new_listofselectedcontacts"]);
-                            String[] conts = AcitveContacts.ToString().Split(',');
+                            String selectedContacts = Convert.ToString(entity.Attributes["new_listofselectedcontacts"]);
+                            String[] conts = selectedContacts.Split(',');
                             var loggedInUserId = context.UserId;
 
                             for (int i = 0; i < conts.Length; i++)
                             {
-                                Guid conatctid = Guid.Parse(conts[i].ToString());
+                                Guid contactId = Guid.Parse(conts[i]);
 
                                 Entity fromparty = new Entity("activityparty");
                                 fromparty["partyid"] = new EntityReference("systemuser", loggedInUserId);
 
                                 Entity toparty = new Entity("activityparty");
-                                toparty["partyid"] = new EntityReference("contact", conatctid);
+                                toparty["partyid"] = new EntityReference("contact", contactId);
 
                                 Entity email = new Entity("email");
                                 email.LogicalName = "email";
@@ -95,8 +95,8 @@ namespace PortalApprovalPlugin
 
                                 if (templateid != null && templateid != "")
                                 {
-                                    //3. Get Contact Portal Url and update it with template variable
-                                    Entity oContact = service.Retrieve("contact", conatctid, new ColumnSet("contactid", "new_portalurl"));
+                                    //Get Contact Portal Url and update it with template variable
+                                    Entity oContact = service.Retrieve("contact", contactId, new ColumnSet("contactid", "new_portalurl"));
                                     string oportalurl = "";
                                     if (oContact.Attributes.Contains("new_portalurl"))
                                     {
@@ -106,18 +106,18 @@ namespace PortalApprovalPlugin
                                     oContact["new_portalurl"] = "<a target='_blank' href='" + portalname + "'>here</a>";
                                     service.Update(oContact);
 
-                                    //4. Now Send Email
+                                    //Now Send Email
                                     Guid retTemplateId = new Guid(templateid);
                                     SendEmailFromTemplateRequest sendEmail = new SendEmailFromTemplateRequest
                                     {
                                         Target = email,
                                         TemplateId = retTemplateId,
-                                        RegardingId = conatctid,
+                                        RegardingId = contactId,
                                         RegardingType = "contact"
                                     };
-                                    SendEmailFromTemplateResponse sendEmailResp = (SendEmailFromTemplateResponse)service.Execute(sendEmail);
+                                    service.Execute(sendEmail);
 
-                                    //5. Reset contact portal url
+                                    //Reset contact portal url
                                     try
                                     {
                                         oContact["new_portalurl"] = oportalurl;
