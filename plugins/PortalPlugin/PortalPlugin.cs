@@ -105,10 +105,10 @@ namespace PortalPlugin
                     portalURL.ColumnSet = new ColumnSet("new_name", "cp_signupbycrmorparenttemplate");
                     portalURL.Criteria = new FilterExpression();
                     var initEmailTempForSignUpCollection = service.RetrieveMultiple(portalURL).Entities;
-                    string dynamicCRMURL = string.Empty;
+                    string portalAddress = string.Empty;
                     if (initEmailTempForSignUpCollection.Count > 0)
                     {
-                        dynamicCRMURL = initEmailTempForSignUpCollection[0].Attributes["new_name"].ToString();
+                        portalAddress = initEmailTempForSignUpCollection[0].Attributes["new_name"].ToString();
                         if (initEmailTempForSignUpCollection[0].Contains("cp_signupbycrmorparenttemplate"))
                         {
                             parentTempId = Guid.Parse(initEmailTempForSignUpCollection[0].Attributes["cp_signupbycrmorparenttemplate"].ToString());
@@ -163,7 +163,7 @@ namespace PortalPlugin
                         string passwordtext = string.Empty;
                         string verificationURL = string.Empty;
                         Guid fromUser = context.UserId;
-                        Guid toUser = Guid.Parse(ContactId.ToString());
+                        Guid toUser = Guid.Parse(ContactId);
                         var fromemailparty = new Entity[] { new Entity("activityparty") };
                         fromemailparty[0]["partyid"] = new EntityReference("systemuser", fromUser);
                         var toemailparty = new Entity[] { new Entity("activityparty") };
@@ -173,14 +173,14 @@ namespace PortalPlugin
                         tokenData.ContactId = toUser.ToString();
                         tokenData.Framework = framework;
                         tokenData.IsSignUp = true;
-                        verificationURL = geteratetoken(tokenData);
+                        verificationURL = generateToken(tokenData);
 
 
                         #region Setting token in Contact
                         var contact = service.Retrieve("contact", toUser, new ColumnSet("new_ispasswordchanged", "new_forgotpasswordtoken", "new_portalurl"));
                         contact.Attributes["new_ispasswordchanged"] = false;
                         contact.Attributes["new_forgotpasswordtoken"] = verificationURL;
-                        contact.Attributes["new_portalurl"] = "<a target='_blank' href='" + dynamicCRMURL + "?scp_setpwd_token=" + verificationURL + "'>here</a>";
+                        contact.Attributes["new_portalurl"] = "<a target='_blank' href='" + portalAddress + "?scp_setpwd_token=" + verificationURL + "'>here</a>";
                         service.Update(contact);
                         #endregion
 
@@ -222,7 +222,7 @@ namespace PortalPlugin
                                 IssueSend = true,
                                 TrackingToken = ""
                             };
-                            SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                            service.Execute(sendEmailreq);
                         }
                         else
                         {
@@ -238,7 +238,7 @@ namespace PortalPlugin
                                 // The regarding type is optional for Email templates.
                                 RegardingType = "contact"
                             };
-                            SendEmailFromTemplateResponse sendEmresp = (SendEmailFromTemplateResponse)service.Execute(sendEmrequest);
+                            service.Execute(sendEmrequest);
                             Entity contactUpdate = service.Retrieve("contact", toUser, new ColumnSet("new_password"));
                             contactUpdate["new_password"] = password;
                             service.Update(contactUpdate);
@@ -265,7 +265,7 @@ namespace PortalPlugin
         /// </summary>
         /// <param name="tokenData">TokenData</param>
         /// <returns></returns>
-        public string geteratetoken(TokenData tokenData)
+        public string generateToken(TokenData tokenData)
         {
             string randomString = getRandomString();
             UserVerification userVerification = new UserVerification()

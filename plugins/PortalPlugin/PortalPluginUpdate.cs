@@ -51,9 +51,9 @@ namespace PortalPlugin
                     }
                     Entity contactlisting = service.Retrieve("new_contactlisting", contactlistingid, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
                     object contactlist = contactlisting.Attributes["new_listofselectedcontacts"];
-                    var sa = contactlist.ToString().Split(',');
+                    var selectedContacts = contactlist.ToString().Split(',');
                     string framework = "";
-                    if (sa.Length > 0)
+                    if (selectedContacts.Length > 0)
                     {
                         var queryProducts = new QueryExpression();
                         queryProducts.Distinct = false;
@@ -65,11 +65,11 @@ namespace PortalPlugin
                         var collProducts = service.RetrieveMultiple(queryProducts).Entities;
                         if (collProducts.Count > 0)
                         {
-                            foreach (var entityfromFetchxml in collProducts)
+                            foreach (var item in collProducts)
                             {
-                                if (Convert.ToString(entityfromFetchxml.Attributes["new_product"]).ToLower().Contains("customer-portal-"))
+                                if (Convert.ToString(item.Attributes["new_product"]).ToLower().Contains("customer-portal-"))
                                 {
-                                    framework = Convert.ToString(entityfromFetchxml.Attributes["new_product"]).ToLower().Replace("dynamiccrm-customer-portal-", "").Trim();
+                                    framework = Convert.ToString(item.Attributes["new_product"]).ToLower().Replace("dynamiccrm-customer-portal-", "").Trim();
                                     break;
                                 }
                             }
@@ -81,10 +81,10 @@ namespace PortalPlugin
                     queryPortalUrl.ColumnSet = new ColumnSet("new_name", "cp_signupbycrmorparenttemplate");
                     queryPortalUrl.Criteria = new FilterExpression();
                     var collPortalURLs = service.RetrieveMultiple(queryPortalUrl).Entities;
-                    string portalurlEntity = string.Empty;
+                    string portalAddress = string.Empty;
                     if (collPortalURLs.Count > 0)
                     {
-                        portalurlEntity = collPortalURLs[0].Attributes["new_name"].ToString();
+                        portalAddress = collPortalURLs[0].Attributes["new_name"].ToString();
                         if (collPortalURLs[0].Contains("cp_signupbycrmorparenttemplate"))
                         {
                             templateId = Guid.Parse(collPortalURLs[0].Attributes["cp_signupbycrmorparenttemplate"].ToString());
@@ -111,9 +111,9 @@ namespace PortalPlugin
                     { FilterOperator = LogicalOperator.And, Conditions = { new ConditionExpression("systemuserid", ConditionOperator.Equal, context.UserId) } });
                     var list = service.RetrieveMultiple(query).Entities;
 
-                    for (int i = 0; i < sa.Length - 1; i++)
+                    for (int i = 0; i < selectedContacts.Length - 1; i++)
                     {
-                        string st = sa[i];
+                        string selectedContactId = selectedContacts[i];
                         string username = string.Empty;
                         string portalurl = string.Empty;
                         string cp_customerportalurl = string.Empty;
@@ -121,7 +121,7 @@ namespace PortalPlugin
 
 
                         Guid referenceIdFrom = context.UserId;
-                        Guid referenceIdTo = Guid.Parse(st.ToString());
+                        Guid referenceIdTo = Guid.Parse(selectedContactId);
                         Entity[] fromEntity = new Entity[1];
                         fromEntity[0] = new Entity("activityparty");
                         fromEntity[0]["partyid"] = new EntityReference("systemuser", referenceIdFrom);
@@ -134,33 +134,33 @@ namespace PortalPlugin
                         tokenData.ContactId = referenceIdTo.ToString();
                         tokenData.Framework = framework;
                         tokenData.IsSignUp = true;
-                        cp_customerportaltoken = geteratetoken(tokenData);
+                        cp_customerportaltoken = generateToken(tokenData);
 
 
-                        Entity objEntity = service.Retrieve("contact", referenceIdTo, new ColumnSet("new_ispasswordchanged", "new_forgotpasswordtoken", "new_portalurl"));
-                        objEntity.Attributes["new_ispasswordchanged"] = false;
-                        objEntity.Attributes["new_forgotpasswordtoken"] = cp_customerportaltoken;
-                        objEntity.Attributes["new_portalurl"] = "<a target='_blank' href='" + portalurlEntity + "?scp_setpwd_token=" + cp_customerportaltoken + "'>here</a>";
-                        service.Update(objEntity);
+                        Entity contact = service.Retrieve("contact", referenceIdTo, new ColumnSet("new_ispasswordchanged", "new_forgotpasswordtoken", "new_portalurl"));
+                        contact.Attributes["new_ispasswordchanged"] = false;
+                        contact.Attributes["new_forgotpasswordtoken"] = cp_customerportaltoken;
+                        contact.Attributes["new_portalurl"] = "<a target='_blank' href='" + portalAddress + "?scp_setpwd_token=" + cp_customerportaltoken + "'>here</a>";
+                        service.Update(contact);
 
-                        Entity cuobjEntity = service.Retrieve("contact", referenceIdTo, new ColumnSet("firstname", "lastname", "new_username", "new_portalurl"));
+                        Entity contactrec = service.Retrieve("contact", referenceIdTo, new ColumnSet("firstname", "lastname", "new_username", "new_portalurl"));
                         string toName = string.Empty;
                         string cp_CustomerPortalUrl = string.Empty;
-                        if (cuobjEntity.Attributes.Contains("firstname"))
+                        if (contactrec.Attributes.Contains("firstname"))
                         {
-                            toName = cuobjEntity.Attributes["firstname"] + " " + cuobjEntity.Attributes["lastname"];
+                            toName = contactrec.Attributes["firstname"] + " " + contactrec.Attributes["lastname"];
                         }
                         else
                         {
-                            toName = cuobjEntity.Attributes["lastname"].ToString();
+                            toName = contactrec.Attributes["lastname"].ToString();
                         }
-                        if (cuobjEntity.Attributes.Contains("new_username"))
+                        if (contactrec.Attributes.Contains("new_username"))
                         {
-                            username = cuobjEntity.Attributes["new_username"].ToString();
+                            username = contactrec.Attributes["new_username"].ToString();
                         }
-                        if (cuobjEntity.Attributes.Contains("new_portalurl"))
+                        if (contactrec.Attributes.Contains("new_portalurl"))
                         {
-                            cp_CustomerPortalUrl = cuobjEntity.Attributes["new_portalurl"].ToString();
+                            cp_CustomerPortalUrl = contactrec.Attributes["new_portalurl"].ToString();
                         }
                         Entity email = new Entity("email");
 
@@ -180,7 +180,7 @@ namespace PortalPlugin
                                 IssueSend = true,
                                 TrackingToken = ""
                             };
-                            SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailRequest);
+                            service.Execute(sendEmailRequest);
                         }
                         else
                         {
@@ -193,8 +193,7 @@ namespace PortalPlugin
                                                   RegardingType = "contact"
                                               };
 
-                            SendEmailFromTemplateResponse response =
-                                   (SendEmailFromTemplateResponse)service.Execute(request);
+                            service.Execute(request);
                         }
                     }
                 }
@@ -219,7 +218,7 @@ namespace PortalPlugin
             }
         }
 
-        public string geteratetoken(TokenData tokenData)
+        public string generateToken(TokenData tokenData)
         {
             string randomString = getRandomString();
             UserVerification userVerification = new UserVerification { ContactId = tokenData.ContactId, RandomString = randomString, IsSignUp = tokenData.IsSignUp };
