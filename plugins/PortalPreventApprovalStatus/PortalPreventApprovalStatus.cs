@@ -28,17 +28,17 @@ namespace PortalPreventApprovalStatus
             {
                 try
                 {
-                    Entity CurrentContact = (Entity)context.InputParameters["Target"];
+                    Entity currentContact = (Entity)context.InputParameters["Target"];
 
-                    if (CurrentContact.Attributes.Contains("new_approval") && CurrentContact.Attributes["new_approval"] != null && ((OptionSetValue)CurrentContact.Attributes["new_approval"]).Value == 100000101)
+                    if (currentContact.Attributes.Contains("new_approval") && currentContact.Attributes["new_approval"] != null && ((OptionSetValue)currentContact.Attributes["new_approval"]).Value == 100000101)
                     {
-                        ColumnSet accountClms = new ColumnSet();
-                        accountClms.AddColumn("new_haveportalaccount");
-                        accountClms.AddColumn("new_approval");
+                        ColumnSet contactColumns = new ColumnSet();
+                        contactColumns.AddColumn("new_haveportalaccount");
+                        contactColumns.AddColumn("new_approval");
 
-                        Entity retrivedContact = service.Retrieve("contact", CurrentContact.Id, accountClms);
+                        Entity retrievedContact = service.Retrieve("contact", currentContact.Id, contactColumns);
 
-                        if (retrivedContact.Attributes.Contains("new_haveportalaccount") && retrivedContact.Attributes["new_haveportalaccount"] != null && Convert.ToBoolean(retrivedContact.Attributes["new_haveportalaccount"]) && retrivedContact.Attributes.Contains("new_approval") && retrivedContact.Attributes["new_approval"] != null && ((OptionSetValue)retrivedContact.Attributes["new_approval"]).Value == 100000102)
+                        if (retrievedContact.Attributes.Contains("new_haveportalaccount") && retrievedContact.Attributes["new_haveportalaccount"] != null && Convert.ToBoolean(retrievedContact.Attributes["new_haveportalaccount"]) && retrievedContact.Attributes.Contains("new_approval") && retrievedContact.Attributes["new_approval"] != null && ((OptionSetValue)retrievedContact.Attributes["new_approval"]).Value == 100000102)
                         {
                             throw new InvalidPluginExecutionException("You can not change the approval status. You can directly disable portal access from enable portal field.");
                         }

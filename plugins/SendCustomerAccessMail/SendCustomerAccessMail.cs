@@ -22,13 +22,13 @@ namespace SendCustomerAccessMail
                 IOrganizationService service = factory.CreateOrganizationService(context.UserId);
                 try
                 {
-                    Entity entityPreImage = (Entity)context.InputParameters["Target"];
-                    string contactId = entityPreImage.Attributes["contactid"].ToString();
+                    Entity targetContact = (Entity)context.InputParameters["Target"];
+                    string contactId = targetContact.Attributes["contactid"].ToString();
                     Guid ownerId = context.UserId;
                     string emailTemplateId = "";
-                    if (entityPreImage.Attributes.Contains("new_haveportalaccount"))
+                    if (targetContact.Attributes.Contains("new_haveportalaccount"))
                     {
-                        bool new_haveportalaccount = Convert.ToBoolean(entityPreImage.Attributes["new_haveportalaccount"]);
+                        bool new_haveportalaccount = Convert.ToBoolean(targetContact.Attributes["new_haveportalaccount"]);
                         if (new_haveportalaccount == true)
                         {
                             bool cp_name = false;
