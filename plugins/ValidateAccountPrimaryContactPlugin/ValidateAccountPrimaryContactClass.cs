@@ -207,21 +207,21 @@ namespace ValidateAccountPrimaryContactPlugin
                                             });
                                             if (AccountPrimaryContact != null && AccountPrimaryContact.Entities.Count > 0)
                                             {
-                                                foreach (var Entity in AccountPrimaryContact.Entities)
+                                                foreach (var account in AccountPrimaryContact.Entities)
                                                 {
-                                                    if (Entity.Attributes.Contains("primarycontactid"))
+                                                    if (account.Attributes.Contains("primarycontactid"))
                                                     {
-                                                        string primarycontactid = ((EntityReference)Entity.Attributes["primarycontactid"]).Id.ToString();
+                                                        string primarycontactid = ((EntityReference)account.Attributes["primarycontactid"]).Id.ToString();
                                                         if (primarycontactid.Equals(contactId))
                                                         {
-                                                            if (((object)Entity["accountid"]).ToString() != accountId)
+                                                            if (account["accountid"].ToString() != accountId)
                                                             {
-                                                                intersectAccountIds.Add(((object)Entity["accountid"]).ToString());
+                                                                intersectAccountIds.Add(account["accountid"].ToString());
                                                             }
                                                         }
                                                         else if (primarycontactid.Equals(existingParentId))
                                                         {
-                                                            likelyParentIntersectAccountIds.Add(((object)Entity["accountid"]).ToString());
+                                                            likelyParentIntersectAccountIds.Add(account["accountid"].ToString());
                                                         }
                                                     }
                                                 }
@@ -316,13 +316,13 @@ namespace ValidateAccountPrimaryContactPlugin
                                             });
                                             if (AccountPrimaryContact != null && AccountPrimaryContact.Entities.Count > 0)
                                             {
-                                                foreach (var Entity in AccountPrimaryContact.Entities)
+                                                foreach (var account in AccountPrimaryContact.Entities)
                                                 {
-                                                    if (Entity.Attributes.Contains("primarycontactid"))
+                                                    if (account.Attributes.Contains("primarycontactid"))
                                                     {
-                                                        if (((object)Entity["accountid"]).ToString() != accountId)
+                                                        if (account["accountid"].ToString() != accountId)
                                                         {
-                                                            intersectAccountIds.Add(((object)Entity["accountid"]).ToString());
+                                                            intersectAccountIds.Add(account["accountid"].ToString());
                                                         }
                                                     }
                                                 }
@@ -402,11 +402,11 @@ namespace ValidateAccountPrimaryContactPlugin
                                             });
                     if (AccountPrimaryContact != null && AccountPrimaryContact.Entities.Count > 0)
                     {
-                        foreach (var Entity in AccountPrimaryContact.Entities)
+                        foreach (var account in AccountPrimaryContact.Entities)
                         {
-                            if (Entity.Attributes.ContainsKey("primarycontactid"))
+                            if (account.Attributes.ContainsKey("primarycontactid"))
                             {
-                                parentContactAllAccounts.Add(((object)Entity["accountid"]).ToString());
+                                parentContactAllAccounts.Add(account["accountid"].ToString());
                             }
                         }
                     }
@@ -432,12 +432,12 @@ namespace ValidateAccountPrimaryContactPlugin
                 {
                     foreach (var entityContact in ExistingContactChild.Entities)
                     {
-                        List<string> subparentconatctAccounts = new List<string>();
-                        string subcontactId = ((object)entityContact.Attributes["contactid"]).ToString();
+                        List<string> subparentcontactAccounts = new List<string>();
+                        string subcontactId = entityContact.Attributes["contactid"].ToString();
                         if (entityContact.Attributes.ContainsKey("parentcustomerid"))
                         {
-                            subparentconatctAccounts.Add(Convert.ToString(((EntityReference)(entityContact.Attributes["parentcustomerid"])).Id));
-                            if(contactAllAccounts.Intersect(subparentconatctAccounts).ToList() == null || contactAllAccounts.Intersect(subparentconatctAccounts).ToList().Count == 0)
+                            subparentcontactAccounts.Add(Convert.ToString(((EntityReference)(entityContact.Attributes["parentcustomerid"])).Id));
+                            if(contactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || contactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                             {
                                 EntityCollection AccountPrimaryContactSub = service.RetrieveMultiple(
                                        new QueryExpression
@@ -456,17 +456,17 @@ namespace ValidateAccountPrimaryContactPlugin
                                        });
                                 if (AccountPrimaryContactSub != null && AccountPrimaryContactSub.Entities.Count > 0)
                                 {
-                                    foreach (var Entity in AccountPrimaryContactSub.Entities)
+                                    foreach (var account in AccountPrimaryContactSub.Entities)
                                     {
-                                        subparentconatctAccounts.Add(((object)Entity["accountid"]).ToString());
+                                        subparentcontactAccounts.Add(account["accountid"].ToString());
                                     }
-                                    if (contactAllAccounts.Intersect(subparentconatctAccounts).ToList() == null || contactAllAccounts.Intersect(subparentconatctAccounts).ToList().Count == 0)
+                                    if (contactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || contactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                                     {
                                         if (ChangeParentChildAccountFlag)
                                         {
                                             if (parentContactId != null && parentContactId.Trim() != "")
                                             {
-                                                if (parentContactAllAccounts.Intersect(subparentconatctAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentconatctAccounts).ToList().Count == 0)
+                                                if (parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                                                 {
                                                     bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
 
@@ -514,7 +514,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                     {
                                         if (parentContactId != null && parentContactId.Trim() != "")
                                         {
-                                            if (parentContactAllAccounts.Intersect(subparentconatctAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentconatctAccounts).ToList().Count == 0)
+                                            if (parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                                             {
                                                 bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
 
