@@ -34,14 +34,14 @@ namespace ValidateParentChildForAccount
 
 
                     List<string> contactAllAccountId = new List<string>();
-                    List<string> contactAllAccountIdReal90 = new List<string>();
+                    List<string> contactAllAccountIdWithOwn = new List<string>();
                     string contactParentAccountId = "";
 
 
                     string contactParentChildContactId = "";
 
                     List<string>contactParentAllAccountId = new List<string>();
-                    List<string> contactParentAllAccountIdReal90 = new List<string>();
+                    List<string> contactParentAllAccountIdWithOwn = new List<string>();
 
                     bool PortalUserActionManagement = false;
 
@@ -54,7 +54,7 @@ namespace ValidateParentChildForAccount
                     bool ChangeParentChildAccountFlag = false;
 
 
-                    QueryExpression queryExpression1 = new QueryExpression
+                    QueryExpression queryExpressionSetting = new QueryExpression
                     {
                         Distinct = false,
                         EntityName = "new_portalurl",
@@ -70,14 +70,14 @@ namespace ValidateParentChildForAccount
     }
     }
 };
-                    DataCollection<Entity> Emailcollection1 = service.RetrieveMultiple(queryExpression1).Entities;
-                    if (Emailcollection1 != null && Emailcollection1.Count > 0)
+                    DataCollection<Entity> Settingcollection = service.RetrieveMultiple(queryExpressionSetting).Entities;
+                    if (Settingcollection != null && Settingcollection.Count > 0)
                     {
 
 
-                        if (Emailcollection1[0].Attributes.ContainsKey("cp_updatechildonparentchange"))
+                        if (Settingcollection[0].Attributes.ContainsKey("cp_updatechildonparentchange"))
                         {
-                            ChangeParentChildAccountFlag = Convert.ToBoolean(Emailcollection1[0].Attributes["cp_updatechildonparentchange"].ToString());
+                            ChangeParentChildAccountFlag = Convert.ToBoolean(Settingcollection[0].Attributes["cp_updatechildonparentchange"].ToString());
                         }
 
                     }
@@ -101,27 +101,27 @@ namespace ValidateParentChildForAccount
 
 
 
-                    DataCollection<Entity> Emailcollection = service.RetrieveMultiple(queryExpression).Entities;
-                    if (Emailcollection != null && Emailcollection.Count > 0)
+                    DataCollection<Entity> Contactcollection = service.RetrieveMultiple(queryExpression).Entities;
+                    if (Contactcollection != null && Contactcollection.Count > 0)
                     {
 
-                        if (Emailcollection[0].Attributes.ContainsKey("parentcustomerid"))
+                        if (Contactcollection[0].Attributes.ContainsKey("parentcustomerid"))
                         {
-                            contactAccountId = Convert.ToString(((EntityReference)Emailcollection[0].Attributes["parentcustomerid"]).Id);
+                            contactAccountId = Convert.ToString(((EntityReference)Contactcollection[0].Attributes["parentcustomerid"]).Id);
 
                         }
-                        if (Emailcollection[0].Attributes.ContainsKey("cp_parentcontact"))
+                        if (Contactcollection[0].Attributes.ContainsKey("cp_parentcontact"))
                         {
-                            contactParentId = Convert.ToString(((EntityReference)Emailcollection[0].Attributes["cp_parentcontact"]).Id);
+                            contactParentId = Convert.ToString(((EntityReference)Contactcollection[0].Attributes["cp_parentcontact"]).Id);
                         }
-                        if (Emailcollection[0].Attributes.ContainsKey("cp_portaluseractionmanagement"))
+                        if (Contactcollection[0].Attributes.ContainsKey("cp_portaluseractionmanagement"))
                         {
-                            PortalUserActionManagement = Convert.ToBoolean(Emailcollection[0].Attributes["cp_portaluseractionmanagement"]);
+                            PortalUserActionManagement = Convert.ToBoolean(Contactcollection[0].Attributes["cp_portaluseractionmanagement"]);
                         }
 
-                        if (Emailcollection[0].Attributes.ContainsKey("cp_accountupdateidflag"))
+                        if (Contactcollection[0].Attributes.ContainsKey("cp_accountupdateidflag"))
                         {
-                            accountFlag =  Emailcollection[0].Attributes["cp_accountupdateidflag"].ToString();
+                            accountFlag =  Contactcollection[0].Attributes["cp_accountupdateidflag"].ToString();
                         }
 
                      
@@ -153,18 +153,18 @@ namespace ValidateParentChildForAccount
 
 
 
-                        DataCollection<Entity> EmailcollectionParent = service.RetrieveMultiple(queryExpressionParent).Entities;
-                        if (EmailcollectionParent != null && EmailcollectionParent.Count > 0)
+                        DataCollection<Entity> ContactcollectionParent = service.RetrieveMultiple(queryExpressionParent).Entities;
+                        if (ContactcollectionParent != null && ContactcollectionParent.Count > 0)
                         {
 
-                            if (EmailcollectionParent[0].Attributes.ContainsKey("parentcustomerid"))
+                            if (ContactcollectionParent[0].Attributes.ContainsKey("parentcustomerid"))
                             {
-                                contactParentAccountId = Convert.ToString(((EntityReference)EmailcollectionParent[0].Attributes["parentcustomerid"]).Id);
+                                contactParentAccountId = Convert.ToString(((EntityReference)ContactcollectionParent[0].Attributes["parentcustomerid"]).Id);
 
                             }
-                            if (EmailcollectionParent[0].Attributes.ContainsKey("cp_parentcontact"))
+                            if (ContactcollectionParent[0].Attributes.ContainsKey("cp_parentcontact"))
                             {
-                                contactParentChildContactId = Convert.ToString(((EntityReference)EmailcollectionParent[0].Attributes["cp_parentcontact"]).Id);
+                                contactParentChildContactId = Convert.ToString(((EntityReference)ContactcollectionParent[0].Attributes["cp_parentcontact"]).Id);
                             }
 
                         }
@@ -233,15 +233,15 @@ namespace ValidateParentChildForAccount
                     {
                         contactAllAccountId.Remove(contactAllAccountId.Where(id => id.Equals(accountFlag)).FirstOrDefault());
                     }
-                    contactAllAccountIdReal90.AddRange(contactAllAccountId);
-                    if (!contactAllAccountIdReal90.Contains(contactAccountId))
+                    contactAllAccountIdWithOwn.AddRange(contactAllAccountId);
+                    if (!contactAllAccountIdWithOwn.Contains(contactAccountId))
                     {
-                        contactAllAccountIdReal90.Add(contactAccountId);
+                        contactAllAccountIdWithOwn.Add(contactAccountId);
                     }
-                    contactParentAllAccountIdReal90.AddRange(contactParentAllAccountId);
-                    if (!contactParentAllAccountIdReal90.Contains(contactParentAccountId))
+                    contactParentAllAccountIdWithOwn.AddRange(contactParentAllAccountId);
+                    if (!contactParentAllAccountIdWithOwn.Contains(contactParentAccountId))
                     {
-                        contactParentAllAccountIdReal90.Add(contactParentAccountId);
+                        contactParentAllAccountIdWithOwn.Add(contactParentAccountId);
                     }
 
                     if(PortalUserActionManagement)
@@ -256,7 +256,7 @@ namespace ValidateParentChildForAccount
                     }
 
 
-                    if (!((contactParentId!="")  && contactParentAllAccountIdReal90.Count != 0 && contactAllAccountIdReal90.Count != 0))
+                    if (!((contactParentId!="")  && contactParentAllAccountIdWithOwn.Count != 0 && contactAllAccountIdWithOwn.Count != 0))
 
                     {
                         if ((contactEntity.Attributes.ContainsKey("cp_parentcontact") && contactEntity.Attributes.ContainsKey("parentcustomerid")) ||
@@ -286,7 +286,7 @@ namespace ValidateParentChildForAccount
 
                             if (UpdatedParentChildContactId != "")
                             {
-                                List<string> RetrialAccountId = new List<string>();
+                                List<string> RetrievedAccountId = new List<string>();
                              
                                 List<string> contactUpdatedParentId = new List<string>();
 
@@ -298,7 +298,7 @@ namespace ValidateParentChildForAccount
                                 }
                                 else
                                 {
-                                    contactUpdatedParentId = contactAllAccountIdReal90;
+                                    contactUpdatedParentId = contactAllAccountIdWithOwn;
                                 }
 
                              
@@ -319,14 +319,14 @@ namespace ValidateParentChildForAccount
     }
 };
 
-                                DataCollection<Entity> EmailcollectionUpdatedParentChild = service.RetrieveMultiple(queryExpressionUpdatedParentChild).Entities;
-                                if (EmailcollectionUpdatedParentChild != null && EmailcollectionUpdatedParentChild.Count > 0)
+                                DataCollection<Entity> AccountcollectionUpdatedParentChild = service.RetrieveMultiple(queryExpressionUpdatedParentChild).Entities;
+                                if (AccountcollectionUpdatedParentChild != null && AccountcollectionUpdatedParentChild.Count > 0)
                                 {
-                                    foreach (var item in EmailcollectionUpdatedParentChild)
+                                    foreach (var item in AccountcollectionUpdatedParentChild)
                                     {
 
 
-                                        RetrialAccountId.Add(item.Attributes["accountid"].ToString());
+                                        RetrievedAccountId.Add(item.Attributes["accountid"].ToString());
                                     }
                                 }
 
@@ -337,7 +337,7 @@ namespace ValidateParentChildForAccount
 
 
 
-                                if (contactUpdatedParentId.Intersect(RetrialAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrialAccountId).ToList().Count == 0)
+                                if (contactUpdatedParentId.Intersect(RetrievedAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrievedAccountId).ToList().Count == 0)
                                 {
                                     QueryExpression queryExpressionChildParent = new QueryExpression
                                     {
@@ -358,12 +358,12 @@ namespace ValidateParentChildForAccount
 
 
 
-                                    DataCollection<Entity> EmailcollectionChildParent = service.RetrieveMultiple(queryExpressionChildParent).Entities;
-                                    if (EmailcollectionChildParent != null && EmailcollectionChildParent.Count > 0)
+                                    DataCollection<Entity> ContactcollectionChildParent = service.RetrieveMultiple(queryExpressionChildParent).Entities;
+                                    if (ContactcollectionChildParent != null && ContactcollectionChildParent.Count > 0)
                                     {
-                                        if (EmailcollectionChildParent[0].Attributes.Contains("parentcustomerid"))
+                                        if (ContactcollectionChildParent[0].Attributes.Contains("parentcustomerid"))
                                         {
-                                            RetrialAccountId.Add(Convert.ToString(((EntityReference)EmailcollectionChildParent[0].Attributes["parentcustomerid"]).Id));
+                                            RetrievedAccountId.Add(Convert.ToString(((EntityReference)ContactcollectionChildParent[0].Attributes["parentcustomerid"]).Id));
                                         }
 
 
@@ -374,7 +374,7 @@ namespace ValidateParentChildForAccount
 
 
 
-                                    if (contactUpdatedParentId.Intersect(RetrialAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrialAccountId).ToList().Count == 0)
+                                    if (contactUpdatedParentId.Intersect(RetrievedAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrievedAccountId).ToList().Count == 0)
                                     {
                                         throw new InvalidPluginExecutionException("Child and parent must belong to same account.");
                                     }
@@ -383,7 +383,7 @@ namespace ValidateParentChildForAccount
                                     if (contactEntity.Attributes.ContainsKey("parentcustomerid"))
                                     {
                                         // mathching childs accounts
-                                        MatchingChildsAccounts(contactParentAllAccountIdReal90, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
+                                        MatchingChildsAccounts(contactParentAllAccountIdWithOwn, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
 
                                     }
 
@@ -428,7 +428,7 @@ namespace ValidateParentChildForAccount
 
 
 
-                            MatchingChildsAccounts(contactParentAllAccountIdReal90, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
+                            MatchingChildsAccounts(contactParentAllAccountIdWithOwn, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
 
 
 
@@ -473,7 +473,7 @@ namespace ValidateParentChildForAccount
 
                             if (UpdatedParentChildContactId != "")
                             {
-                                List<string> RetrialAccountId = new List<string>();
+                                List<string> RetrievedAccountId = new List<string>();
                               
                                 List<string> contactUpdatedParentId = new List<string>();
 
@@ -485,7 +485,7 @@ namespace ValidateParentChildForAccount
                                 }
                                 else
                                 {
-                                    contactUpdatedParentId = contactAllAccountIdReal90;
+                                    contactUpdatedParentId = contactAllAccountIdWithOwn;
                                 }
 
                          
@@ -506,14 +506,14 @@ namespace ValidateParentChildForAccount
     }
 };
 
-                                DataCollection<Entity> EmailcollectionUpdatedParentChild = service.RetrieveMultiple(queryExpressionUpdatedParentChild).Entities;
-                                if (EmailcollectionUpdatedParentChild != null && EmailcollectionUpdatedParentChild.Count > 0)
+                                DataCollection<Entity> AccountcollectionUpdatedParentChild = service.RetrieveMultiple(queryExpressionUpdatedParentChild).Entities;
+                                if (AccountcollectionUpdatedParentChild != null && AccountcollectionUpdatedParentChild.Count > 0)
                                 {
-                                    foreach (var item in EmailcollectionUpdatedParentChild)
+                                    foreach (var item in AccountcollectionUpdatedParentChild)
                                     {
 
 
-                                        RetrialAccountId.Add(item.Attributes["accountid"].ToString());
+                                        RetrievedAccountId.Add(item.Attributes["accountid"].ToString());
                                     }
                                 }
 
@@ -522,7 +522,7 @@ namespace ValidateParentChildForAccount
                              
 
 
-                                if (contactUpdatedParentId.Intersect(RetrialAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrialAccountId).ToList().Count == 0)
+                                if (contactUpdatedParentId.Intersect(RetrievedAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrievedAccountId).ToList().Count == 0)
                                 {
                                     QueryExpression queryExpressionChildParent = new QueryExpression
                                     {
@@ -543,12 +543,12 @@ namespace ValidateParentChildForAccount
 
 
 
-                                    DataCollection<Entity> EmailcollectionChildParent = service.RetrieveMultiple(queryExpressionChildParent).Entities;
-                                    if (EmailcollectionChildParent != null && EmailcollectionChildParent.Count > 0)
+                                    DataCollection<Entity> ContactcollectionChildParent = service.RetrieveMultiple(queryExpressionChildParent).Entities;
+                                    if (ContactcollectionChildParent != null && ContactcollectionChildParent.Count > 0)
                                     {
-                                        if (EmailcollectionChildParent[0].Attributes.Contains("parentcustomerid"))
+                                        if (ContactcollectionChildParent[0].Attributes.Contains("parentcustomerid"))
                                         {
-                                            RetrialAccountId.Add(Convert.ToString(((EntityReference)EmailcollectionChildParent[0].Attributes["parentcustomerid"]).Id));
+                                            RetrievedAccountId.Add(Convert.ToString(((EntityReference)ContactcollectionChildParent[0].Attributes["parentcustomerid"]).Id));
                                         }
 
 
@@ -560,7 +560,7 @@ namespace ValidateParentChildForAccount
 
 
 
-                                    if (contactUpdatedParentId.Intersect(RetrialAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrialAccountId).ToList().Count == 0)
+                                    if (contactUpdatedParentId.Intersect(RetrievedAccountId).ToList() == null || contactUpdatedParentId.Intersect(RetrievedAccountId).ToList().Count == 0)
                                     {
                                         throw new InvalidPluginExecutionException("Child and parent must belong to same account.");
                                     }
@@ -568,7 +568,7 @@ namespace ValidateParentChildForAccount
                                     if (contactEntity.Attributes.ContainsKey("parentcustomerid"))
                                     {
                                         // mathching childs accounts
-                                        MatchingChildsAccounts(contactParentAllAccountIdReal90, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
+                                        MatchingChildsAccounts(contactParentAllAccountIdWithOwn, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
 
                                     }
 
@@ -582,13 +582,13 @@ namespace ValidateParentChildForAccount
                             }
                             
                             
-                            bool check1 = false;
-                            bool check2 = false;
+                            bool targetHasBothParents = false;
+                            bool bothParentsCleared = false;
 
                             if (contactEntity.Attributes.ContainsKey("cp_parentcontact") && contactEntity.Attributes.ContainsKey("parentcustomerid"))
                             {
 
-                                check1 = true;
+                                targetHasBothParents = true;
 
                             
 
@@ -596,7 +596,7 @@ namespace ValidateParentChildForAccount
                                         && (contactEntity.Attributes["parentcustomerid"] == null || Convert.ToString(contactEntity.Attributes["parentcustomerid"]).Trim() == ""))
                                     {
 
-                                        check2 = true;
+                                        bothParentsCleared = true;
 
                                     }
 
@@ -607,12 +607,12 @@ namespace ValidateParentChildForAccount
                             }
 
 
-                            if  (check1 && check2)
+                            if  (targetHasBothParents && bothParentsCleared)
                                 {
 
 
 
-                                    MatchingChildsAccounts(contactParentAllAccountIdReal90, contactAllAccountId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
+                                    MatchingChildsAccounts(contactParentAllAccountIdWithOwn, contactAllAccountId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
 
 
                                 }
@@ -656,13 +656,13 @@ namespace ValidateParentChildForAccount
                                 }
                             }
 
-                            if (contactUpdatedParentId.Intersect(contactParentAllAccountIdReal90).ToList() == null || contactUpdatedParentId.Intersect(contactParentAllAccountIdReal90).ToList().Count == 0)
+                            if (contactUpdatedParentId.Intersect(contactParentAllAccountIdWithOwn).ToList() == null || contactUpdatedParentId.Intersect(contactParentAllAccountIdWithOwn).ToList().Count == 0)
                             {
                                 throw new InvalidPluginExecutionException("Child and parent must belong to same account.");
                             }
 
 
-                            MatchingChildsAccounts(contactParentAllAccountIdReal90, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
+                            MatchingChildsAccounts(contactParentAllAccountIdWithOwn, contactUpdatedParentId, contactParentId, contactId, ChangeParentChildAccountFlag, service);
 
 
 
@@ -733,10 +733,10 @@ namespace ValidateParentChildForAccount
 
 
 
-                DataCollection<Entity> EmailcollectionChildsOfContact = service.RetrieveMultiple(queryExpressionChildsOfContact).Entities;
-                if (EmailcollectionChildsOfContact != null && EmailcollectionChildsOfContact.Count > 0)
+                DataCollection<Entity> ContactcollectionChildsOfContact = service.RetrieveMultiple(queryExpressionChildsOfContact).Entities;
+                if (ContactcollectionChildsOfContact != null && ContactcollectionChildsOfContact.Count > 0)
                 {
-                    foreach (var Item in EmailcollectionChildsOfContact)
+                    foreach (var Item in ContactcollectionChildsOfContact)
                     {
                         List<string> children_PrimaryAccounts = new List<string>();
                         string PersonalizedChildId;
