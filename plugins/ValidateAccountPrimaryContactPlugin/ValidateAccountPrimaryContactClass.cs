@@ -262,7 +262,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                                       {
                                                           Distinct = false,
                                                           EntityName = "contact",
-                                                          ColumnSet = new ColumnSet(new string[] { "contactid", "parentcustomerid" }),
+                                                          ColumnSet = new ColumnSet(new string[] { "contactid", "parentcustomerid", "cp_parentcontact" }),
                                                           Criteria = new FilterExpression
                                                           {
                                                               FilterOperator = LogicalOperator.And,
@@ -275,7 +275,7 @@ namespace ValidateAccountPrimaryContactPlugin
 
                                                     foreach (var entityContact in ExistingContactHierachy.Entities)
                                                     {
-                                                        bool cpParentcontact = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                                        bool cpParentcontact = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                                         if (!cpParentcontact)
                                                         {
@@ -418,7 +418,7 @@ namespace ValidateAccountPrimaryContactPlugin
                 {
                     Distinct = false,
                     EntityName = "contact",
-                    ColumnSet = new ColumnSet(new string[] { "contactid", "parentcustomerid" }),
+                    ColumnSet = new ColumnSet(new string[] { "contactid", "parentcustomerid", "cp_parentcontact" }),
                     Criteria = new FilterExpression
                     {
                         FilterOperator = LogicalOperator.And,
@@ -468,7 +468,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                             {
                                                 if (parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                                                 {
-                                                    bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                                    bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                                     if (!cpParentcontactflag)
                                                     {
@@ -485,7 +485,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                             }
                                             else
                                             {
-                                                bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                                bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                                 if (!cpParentcontactflag)
                                                 {
@@ -497,7 +497,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                         }
                                         else
                                         {
-                                            bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                            bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                             if (!cpParentcontactflag)
                                             {
@@ -516,7 +516,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                         {
                                             if (parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList() == null || parentContactAllAccounts.Intersect(subparentcontactAccounts).ToList().Count == 0)
                                             {
-                                                bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                                bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                                 if (!cpParentcontactflag)
                                                 {
@@ -532,7 +532,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                         }
                                         else
                                         {
-                                            bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                            bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                             if (!cpParentcontactflag)
                                             {
@@ -543,7 +543,7 @@ namespace ValidateAccountPrimaryContactPlugin
                                     }
                                     else
                                     {
-                                        bool cpParentcontactflag = entityContact.GetAttributeValue<bool>("cp_parentcontact");
+                                        bool cpParentcontactflag = entityContact.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
 
                                         if (!cpParentcontactflag)
                                         {

@@ -718,7 +718,7 @@ namespace ValidateParentChildForAccount
                 {
                     Distinct = false,
                     EntityName = "contact",
-                    ColumnSet = new ColumnSet("contactid", "parentcustomerid"),
+                    ColumnSet = new ColumnSet("contactid", "parentcustomerid", "cp_parentcontact"),
                     Criteria = {
 	  Filters = {
 	  new FilterExpression{
@@ -806,7 +806,7 @@ namespace ValidateParentChildForAccount
                                             if (contactParentAllAccountId.Intersect(children_PrimaryAccounts).ToList() == null || contactParentAllAccountId.Intersect(children_PrimaryAccounts).ToList().Count == 0)
                                             {
                                              
-                                                bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                                bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                                 if (!check)
                                                 {
                                                     Item.Attributes["cp_parentcontact"] = null;
@@ -823,7 +823,7 @@ namespace ValidateParentChildForAccount
                                         }
                                         else
                                         {
-                                            bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                            bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                             if (!check)
                                             {
                                                 Item.Attributes["cp_parentcontact"] = null;
@@ -835,7 +835,7 @@ namespace ValidateParentChildForAccount
                                     }
                                     else
                                     {
-                                        bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                        bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                         if (!check)
                                         {
                                             Item.Attributes["cp_parentcontact"] = null;
@@ -865,7 +865,7 @@ namespace ValidateParentChildForAccount
                                     {
                                         if (contactParentAllAccountId.Intersect(children_PrimaryAccounts).ToList() == null || contactParentAllAccountId.Intersect(children_PrimaryAccounts).ToList().Count == 0)
                                         {
-                                            bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                            bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                             if (!check)
                                             {
                                                 Item.Attributes["cp_parentcontact"] = null;
@@ -884,7 +884,7 @@ namespace ValidateParentChildForAccount
                                     }
                                     else
                                     {
-                                        bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                        bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                         if (!check)
                                         {
                                             Item.Attributes["cp_parentcontact"] = null;
@@ -897,7 +897,7 @@ namespace ValidateParentChildForAccount
                                   else
                                   {
 
-                                      bool check = Item.GetAttributeValue<bool>("cp_parentcontact");
+                                      bool check = Item.GetAttributeValue<EntityReference>("cp_parentcontact") == null;
                                       if (!check)
                                       {
                                           Item.Attributes["cp_parentcontact"] = null;
