@@ -234,12 +234,12 @@ namespace ValidateParentChildForAccount
                         contactAllAccountId.Remove(contactAllAccountId.Where(id => id.Equals(accountFlag)).FirstOrDefault());
                     }
                     contactAllAccountIdWithOwn.AddRange(contactAllAccountId);
-                    if (!contactAllAccountIdWithOwn.Contains(contactAccountId))
+                    if (contactAccountId != "" && !contactAllAccountIdWithOwn.Contains(contactAccountId))
                     {
                         contactAllAccountIdWithOwn.Add(contactAccountId);
                     }
                     contactParentAllAccountIdWithOwn.AddRange(contactParentAllAccountId);
-                    if (!contactParentAllAccountIdWithOwn.Contains(contactParentAccountId))
+                    if (contactParentAccountId != "" && !contactParentAllAccountIdWithOwn.Contains(contactParentAccountId))
                     {
                         contactParentAllAccountIdWithOwn.Add(contactParentAccountId);
                     }
@@ -687,7 +687,7 @@ namespace ValidateParentChildForAccount
 
                     throw new InvalidPluginExecutionException(
 
-"Fault Exception:{0}", ex);
+string.Format("Fault Exception:{0}", ex.Message), ex);
 
                 }
 

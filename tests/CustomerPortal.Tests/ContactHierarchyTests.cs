@@ -178,6 +178,19 @@ namespace CustomerPortal.Tests
         }
 
         [Fact]
+        public void AContactWhoseParentHasNoAccountMayMoveToAnotherAccount()
+        {
+            AddSettings(true);
+            var moved = AddContact(accountA, AddContact(null, null));
+            var child = AddContact(accountA, moved);
+
+            Run(ValidateParentChild, "Update", 20, Record("contact", moved, "parentcustomerid", Ref("account", accountB)));
+
+            Assert.Equal(accountB, Get("contact", moved).GetAttributeValue<EntityReference>("parentcustomerid").Id);
+            Assert.Null(ParentOf(child));
+        }
+
+        [Fact]
         public void ExtendedPermissionNeedsAnAccount()
         {
             var contact = AddContact(accountA, null, "cp_portaluseractionmanagement", true);
