@@ -125,7 +125,7 @@ namespace PortalApprovalPlugin
                                     }
                                     catch (Exception)
                                     {
-
+                                        throw;
                                     }
 
 
