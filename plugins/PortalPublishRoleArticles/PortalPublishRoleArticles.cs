@@ -27,8 +27,7 @@ namespace PortalPublishRoleArticles
                         context.InputParameters.Contains("RelatedEntities")){
 
                         EntityReferenceCollection relatedEntities = context.InputParameters["RelatedEntities"] as EntityReferenceCollection;
-                        EntityReference entityReference = relatedEntities[0];
-
+                        foreach (EntityReference entityReference in relatedEntities)
                         if (entityReference.LogicalName == "kbarticle")
                         {
                             Guid id = entityReference.Id;
@@ -52,11 +51,13 @@ namespace PortalPublishRoleArticles
                         }
                     }
                 }
-                catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault>)
+                catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
                 {
+                    throw new InvalidPluginExecutionException(string.Format("Customer Portal: {0}", ex.Message));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new InvalidPluginExecutionException(string.Format("Customer Portal: {0}", ex.Message));
                 }
             }            
         }

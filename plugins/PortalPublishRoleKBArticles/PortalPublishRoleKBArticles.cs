@@ -40,8 +40,7 @@ namespace PortalPublishRoleKBArticles
                                 if (context.InputParameters.Contains("RelatedEntities"))
                                 {
                                     EntityReferenceCollection KbArticles = context.InputParameters["RelatedEntities"] as EntityReferenceCollection;
-                                    EntityReference KbArticle = KbArticles[0];
-
+                                    foreach (EntityReference KbArticle in KbArticles)
                                     if (KbArticle.LogicalName == "knowledgearticle")
                                     {
                                         Guid KbArticleId = KbArticle.Id;

@@ -7,11 +7,11 @@ namespace CustomerPortal.Tests
 {
     public class ArticleTests : HostTest
     {
-        private void Associate(string type, string relationship, EntityReference article)
+        private void Associate(string type, string relationship, params EntityReference[] articles)
         {
             var context = new ExecutionContext("Associate", 20, Ref("new_role", Add("new_role", "new_name", "Sales"))) { UserId = UserId };
             context.InputParameters["Relationship"] = new Relationship(relationship);
-            context.InputParameters["RelatedEntities"] = new EntityReferenceCollection { article };
+            context.InputParameters["RelatedEntities"] = new EntityReferenceCollection(articles);
             PluginHost.Run(Service, type, context);
         }
 
@@ -40,6 +40,28 @@ namespace CustomerPortal.Tests
             Associate("PortalPublishRoleKBArticles.PortalPublishRoleKBArticles", "cp_new_role_knowledgearticle", Ref("knowledgearticle", article));
 
             Assert.Equal(3, StateOf("knowledgearticle", article));
+        }
+
+        [Fact]
+        public void EveryArticleAddedToARoleInOneGoIsPublished()
+        {
+            var kbArticles = new[] { Add("kbarticle", "statecode", new OptionSetValue(1)), Add("kbarticle", "statecode", new OptionSetValue(2)) };
+            var knowledgeArticles = new[] { Add("knowledgearticle", "statecode", new OptionSetValue(0)), Add("knowledgearticle", "statecode", new OptionSetValue(0)) };
+
+            Associate("PortalPublishRoleArticles.PortalPublishRoleArticles", "cp_new_role_kbarticle", Array.ConvertAll(kbArticles, id => Ref("kbarticle", id)));
+            Associate("PortalPublishRoleKBArticles.PortalPublishRoleKBArticles", "cp_new_role_knowledgearticle", Array.ConvertAll(knowledgeArticles, id => Ref("knowledgearticle", id)));
+
+            Assert.All(kbArticles, id => Assert.Equal(3, StateOf("kbarticle", id)));
+            Assert.All(knowledgeArticles, id => Assert.Equal(3, StateOf("knowledgearticle", id)));
+        }
+
+        [Fact]
+        public void AKbArticleThatCannotBePublishedIsNotAddedToARole()
+        {
+            var refusal = Assert.Throws<InvalidPluginExecutionException>(() =>
+                Associate("PortalPublishRoleArticles.PortalPublishRoleArticles", "cp_new_role_kbarticle", Ref("kbarticle", Guid.NewGuid())));
+
+            Assert.StartsWith("Customer Portal: kbarticle With Id", refusal.Message);
         }
 
         [Fact]
