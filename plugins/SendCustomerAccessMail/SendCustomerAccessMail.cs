@@ -175,6 +175,7 @@ namespace SendCustomerAccessMail
                                         }
                                         catch (Exception)
                                         {
+                                            throw;
                                         }
                                     }
                                 }

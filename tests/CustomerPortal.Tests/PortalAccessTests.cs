@@ -115,5 +115,15 @@ namespace CustomerPortal.Tests
             Assert.Empty(All("email"));
             Assert.Single(All("cp_contactaccess"));
         }
+
+        [Fact]
+        public void AnAccessMailThatCannotBeSentIsRefused()
+        {
+            var contact = AddAccessMailRecords("False");
+            Service.Records.RemoveAll(record => record.LogicalName == "template");
+
+            Assert.Equal("An error occurred in the  plug-in.", Refused(SendCustomerAccessMail, "Update", 40, PortalAccessOn(contact)));
+            Assert.Single(All("cp_contactaccess"));
+        }
     }
 }
