@@ -152,7 +152,7 @@ namespace RoleDeleteValidationPlugin
                     entity["name"] = "catch";
                     entity["description"] = ex.InnerException?.Message;
                     entity["description"] = ex.ToString();
-                    var accountId = service.Create(entity);
+                    tracingService.Trace("{0}: {1}", entity["name"], entity["description"]);
 
                     throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException("An error occurred in the  plug-in.", ex);
                 }
@@ -163,7 +163,7 @@ namespace RoleDeleteValidationPlugin
 
                     entity["name"] = "final catch";
                     entity["description"] = ex.Message;
-                    var accountId = service.Create(entity);
+                    tracingService.Trace("{0}: {1}", entity["name"], entity["description"]);
                     throw new Microsoft.Xrm.Sdk.InvalidPluginExecutionException(String.Format("Handling custom exception : {0}", ex.Message), ex);
                 }
             }

@@ -55,6 +55,7 @@ namespace CustomerPortal.Tests
                 Assert.Equal("Handling custom exception : You can't delete  'Defult' role.", Refused(RoleDeleteValidation, "Delete", 20, Ref("new_role", role)));
                 Assert.NotNull(Get("new_role", role));
             }
+            Assert.Empty(All("account"));
         }
     }
 }
